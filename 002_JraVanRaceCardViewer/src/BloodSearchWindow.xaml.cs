@@ -161,9 +161,9 @@ public partial class BloodSearchWindow : Window
         if (PositionComboBox.SelectedItem is not BloodPositionOption position) return;
         var cross = position.Kind == AptitudePositionKind.Cross;
         CrossPanel.Visibility = cross ? Visibility.Visible : Visibility.Collapsed;
-        // Sire, dam and exact-path positions do not use a generation limit, so the limit control
+        // Sire, dam-sire and exact-path positions do not use a generation limit, so the limit control
         // is hidden for them.
-        var scope = position.Kind is AptitudePositionKind.Father or AptitudePositionKind.Mother or AptitudePositionKind.ExactPath;
+        var scope = position.Kind is AptitudePositionKind.Sire or AptitudePositionKind.DamSire or AptitudePositionKind.ExactPath;
         ScopeLabel.Visibility = ScopeComboBox.Visibility = scope ? Visibility.Collapsed : Visibility.Visible;
     }
 

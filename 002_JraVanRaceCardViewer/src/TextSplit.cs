@@ -8,9 +8,9 @@ namespace JraVanRaceCardViewer;
 /// </summary>
 public static class TextSplit
 {
-    public static string[] SplitTrimmed(this string text, char separator, bool removeEmpty)
+    public static string[] SplitTrimmed(this string text, char separator, bool removeEmptyEntries = true)
     {
-        return SplitTrimmed(text, new[] { separator }, removeEmpty);
+        return SplitTrimmed(text, new[] { separator }, removeEmptyEntries);
     }
 
     public static string[] SplitTrimmed(this string text, char[] separators, bool removeEmpty)

@@ -147,9 +147,9 @@ public sealed class JvLinkComClient : IJvLinkClient
                         _log($"JVRead ret={readRet}, new recordCount={incrementalRecordCount}, type={recordType}, size={size}, filename={filename}");
                         await onRecord(new JvReadRecord
                         {
-                            Ret = readRet,
-                            Buff = buff,
-                            Size = size
+                            DataSpec = dataSpec,
+                            FileName = filename,
+                            Raw = buff
                         });
                     }
                 }
@@ -174,11 +174,11 @@ public sealed class JvLinkComClient : IJvLinkClient
         {
             SafeClose();
             // Runs in finally so the timestamp from JVOpen is saved even when reading fails or is
-            // cancelled; it is stored with the resolved fromTime, which may itself be a saved
-            // timestamp.
+            // cancelled; it is stored per data spec and option, the key the next differential
+            // read looks up.
             if (!string.IsNullOrWhiteSpace(lastFileTimestamp))
             {
-                _stateStore.SaveLastFileTimestamp(dataSpec, option, fromTime, lastFileTimestamp);
+                _stateStore.SetLastFileTimestamp(dataSpec, option, lastFileTimestamp);
                 _log($"JVGetLastFileTimestamp={lastFileTimestamp}");
             }
             _log("JVClose呼び出しを試行しました（ログ確認）。");
@@ -270,9 +270,9 @@ public sealed class JvLinkComClient : IJvLinkClient
                         _log($"JVRead ret={readRet}, new recordCount={incrementalRecordCount}, type={recordType}, size={size}");
                         await onRecord(new JvReadRecord
                         {
-                            Ret = readRet,
-                            Buff = FromRealtimeBytes(buffer),
-                            Size = size
+                            DataSpec = dataSpec,
+                            FileName = filename,
+                            Raw = FromRealtimeBytes(buffer)
                         });
                     }
                 }
