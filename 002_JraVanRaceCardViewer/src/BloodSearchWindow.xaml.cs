@@ -323,7 +323,7 @@ public partial class BloodSearchWindow : Window
         var items = _attention.Items.ToList();
         var over = items.Count(x => x.IsOver(today));
         var showOver = over > 0 && ShowOverCheckBox.IsChecked == true;
-        AttentionList.ItemsSource = AttentionBloods.Grouped(items, today, UsualPeriod, showOver);
+        AttentionList.ItemsSource = AttentionBloods.Grouped(items, today, UsualPeriod, showOver).SelectMany(x => x.Cells).ToList();
         // The header count leaves out items that have already ended, even when they are shown.
         AttentionCountRun.Text = $"（{items.Count - over}本）";
         ShowOverCheckBox.Content = $"終わった注目も出す（{over}本）";
