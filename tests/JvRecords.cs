@@ -1,4 +1,6 @@
 using System.Text;
+using JraVanRaceCardViewer.Infrastructure;
+using JraVanRaceCardViewer.JvLink;
 
 namespace JraVanRaceCardViewer.Tests;
 
@@ -44,6 +46,20 @@ internal static class JvRecords
         var nameStart = legacy ? 38 : 40;
         return Build(length, (0, "HN"), (11, id), (nameStart, name), (nameStart + 72, nameEn),
             (length - 2 * id.Length, sireId), (length - id.Length, damId));
+    }
+
+    /// <summary>SK with the modern 140-digit ancestor block: sire, dam, then twelve empty slots.</summary>
+    public static string Sk(string id, string birthDate, string sex, string sireId, string damId)
+        => Build(200, (0, "SK"), (11, id), (21, birthDate), (29, sex), (60, sireId + damId + string.Concat(Enumerable.Repeat("0000000000", 12))));
+
+    /// <summary>Empties the test's store and writes the records into it, as one fetch would.</summary>
+    public static async Task<JvDataFileStore> NewStore(params string[] records)
+    {
+        var store = new JvDataFileStore();
+        var writer = store.OpenWriter(clearExisting: true);
+        foreach (var raw in records) await writer.WriteAsync(new JvReadRecord { DataSpec = "RACE", Raw = raw }, default);
+        await writer.DisposeAsync();
+        return store;
     }
 
     public static void WriteFile(string folder, string dataSpec, string stamp, params string[] records)
