@@ -512,10 +512,10 @@ public sealed class CourseAptitudeCatalog
 
         foreach (var rule in rules.OrderBy(x => x.DistanceMin).ThenBy(x => x.Blood, StringComparer.Ordinal))
         {
-            // Scope is written only for positions other than Anywhere and Cross, and count and
-            // both-sides only for Cross, so values held in other columns are dropped on save and
-            // come back as the defaults.
-            var scope = rule.Position is AptitudePositionKind.Anywhere or AptitudePositionKind.Cross
+            // Scope is written for every position except sire, dam sire and exact path, which take
+            // no generation limit, and count and both-sides only for Cross, so values held in other
+            // columns are dropped on save and come back as the defaults.
+            var scope = rule.Position is AptitudePositionKind.Sire or AptitudePositionKind.DamSire or AptitudePositionKind.ExactPath
                 ? ""
                 : rule.Scope.ToString(CultureInfo.InvariantCulture);
             var count = rule.Position == AptitudePositionKind.Cross
