@@ -94,7 +94,7 @@ public sealed class JvDataFileStore
             {
                 if (!meta.Lengths.TryGetValue(name, out var length) || length == 0) continue;
                 total += length;
-                var reader = ReadFile(Path.Combine(RecordsDirectory, name + ".dat"), length).GetEnumerator();
+                var reader = ReadFile(Path.Combine(RecordsDirectory, name + ".dat"), length, fromStamp).GetEnumerator();
                 if (reader.MoveNext()) readers.Add(reader);
                 else reader.Dispose();
             }
@@ -116,7 +116,7 @@ public sealed class JvDataFileStore
                     reported = done;
                     progress.Report((double)done / total);
                 }
-                if (stamp >= fromStamp && stamp < toStamp) yield return record;
+                if (stamp < toStamp) yield return record;
             }
             progress?.Report(1);
         }
@@ -126,16 +126,27 @@ public sealed class JvDataFileStore
         }
     }
 
-    private static IEnumerable<(long Stamp, JvReadRecord Record, long Bytes)> ReadFile(string path, long length)
+    /// <summary>
+    /// Records stamped before fromStamp are stepped over without decoding their strings, so a read
+    /// that resumes after a cache does not rebuild every older record. Bytes counts everything read
+    /// since the previous record yielded, skipped ones included.
+    /// </summary>
+    private static IEnumerable<(long Stamp, JvReadRecord Record, long Bytes)> ReadFile(string path, long length, long fromStamp)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16);
         using var reader = new BinaryReader(stream, Encoding.UTF8);
+        var start = 0L;
         while (stream.Position < length)
         {
-            var start = stream.Position;
             var stamp = reader.ReadInt64();
+            if (stamp < fromStamp)
+            {
+                for (var i = 0; i < 3; i++) stream.Seek(reader.Read7BitEncodedInt(), SeekOrigin.Current);
+                continue;
+            }
             var record = new JvReadRecord { DataSpec = reader.ReadString(), FileName = reader.ReadString(), Raw = reader.ReadString() };
             yield return (stamp, record, stream.Position - start);
+            start = stream.Position;
         }
     }
 
