@@ -262,8 +262,8 @@ public sealed class JvDataParser
         // matches an odds key.
         var horseNumber = withdrawn ? 0 : rec.GetInt(28, 2);
         var gateNumber = withdrawn ? 0 : rec.GetInt(27, 1);
-        // 馬番位置は枠番の直後。固定位置が合わず枠番と衝突/無効なら直接探す
-        if (!withdrawn && (horseNumber <= 0 || horseNumber > 28)) horseNumber = rec.FindFirstInt(27, 80, 1, 28, 2);
+        // 馬番位置は枠番の直後。固定位置が合わず枠番と衝突/無効なら直接探す。0や空白はまだ馬番が決まっていないので0のまま
+        if (!withdrawn && rec.GetText(28, 2).Trim('0').Length > 0 && (horseNumber <= 0 || horseNumber > 28)) horseNumber = rec.FindFirstInt(27, 80, 1, 28, 2);
         // The gate is derived from the horse number as (n+1)/2, so horse 7 gets gate 4 and horse 8
         // gets gate 4.
         if (!withdrawn && (gateNumber <= 0 || gateNumber > 8)) gateNumber = horseNumber > 0 ? (horseNumber + 1) / 2 : 0;
