@@ -112,6 +112,7 @@ public sealed class JvLinkComClient : IJvLinkClient
         _log($"JVOpen=(ret:{openRet}) dataSpec={dataSpec}, fromtime={fromTime}, option={option}");
 
         var incrementalRecordCount = 0;
+        var readToEnd = false;
         try
         {
             // The failed-open check sits inside the try so that SafeClose still runs after a
@@ -169,14 +170,15 @@ public sealed class JvLinkComClient : IJvLinkClient
                     throw BuildJvException(dataSpec, fromTime, option, readRet, $"filename={filename}");
                 }
             }
+            readToEnd = true;
         }
         finally
         {
             SafeClose();
-            // Runs in finally so the timestamp from JVOpen is saved even when reading fails or is
-            // cancelled; it is stored per data spec and option, the key the next differential
-            // read looks up.
-            if (!string.IsNullOrWhiteSpace(lastFileTimestamp))
+            // The timestamp from JVOpen is saved only when every record was read, so a read that
+            // fails or is cancelled resumes from the old point; it is stored per data spec and
+            // option, the key the next differential read looks up.
+            if (readToEnd && !string.IsNullOrWhiteSpace(lastFileTimestamp))
             {
                 _stateStore.SetLastFileTimestamp(dataSpec, option, lastFileTimestamp);
                 _log($"JVGetLastFileTimestamp={lastFileTimestamp}");
