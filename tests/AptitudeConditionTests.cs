@@ -1,3 +1,4 @@
+using System.Globalization;
 using JraVanRaceCardViewer.Models;
 
 namespace JraVanRaceCardViewer.Tests;
@@ -23,5 +24,13 @@ public class AptitudeConditionTests
         var branch = Assert.Single(branches);
         Assert.Equal(1.5m, branch.Score);
         Assert.Equal("かつ:父:X=+1.5", branch.ToStorage());
+
+        // 小数点がカンマの地域でも、書いた点は同じ値で読み戻せる
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = comma;
+        try { Assert.Equal(1.5m, AptitudeBranch.Parse(branch.ToStorage()).Single().Score); }
+        finally { CultureInfo.CurrentCulture = saved; }
     }
 }

@@ -24,11 +24,12 @@ public sealed record AptitudeBranch
 
     /// <summary>
     /// Example: two conditions with score 1.5 store as "cond1;cond2=+1.5". The sign is always
-    /// written, and decimal.TryParse with NumberStyles.Number accepts it when read back.
+    /// written, every decimal is kept with '.' as the mark, and decimal.TryParse with
+    /// NumberStyles.Number and invariant culture reads it back.
     /// </summary>
     public string ToStorage()
         => AptitudeExtraCondition.ToStorage(Conditions) + ScoreSeparator
-            + Score.ToString("+0.0;-0.0;0.0");
+            + (Score > 0 ? "+" : "") + Score.ToString(CultureInfo.InvariantCulture);
 
     public static string ToStorage(IEnumerable<AptitudeBranch> branches)
         => string.Join(BranchSeparator.ToString(), branches.Select(x => x.ToStorage()));

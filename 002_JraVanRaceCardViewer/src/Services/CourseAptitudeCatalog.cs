@@ -157,6 +157,7 @@ public sealed class CourseAptitudeCatalog
         {
             _log($"適性定義フォルダがありません: {_directory}");
             _rules = rules;
+            FileCount = files;
             Errors = errors;
             _loadedSignature = signature;
             return;
@@ -535,7 +536,7 @@ public sealed class CourseAptitudeCatalog
                 scope,
                 count,
                 bothSides,
-                rule.Score.ToString("+0.0;-0.0", CultureInfo.InvariantCulture),
+                (rule.Score > 0 ? "+" : "") + rule.Score.ToString(CultureInfo.InvariantCulture),
                 Escape(rule.Note),
                 Escape(string.Join("/", rule.Baba)),
                 Escape(string.Join("/", rule.Sex)),
