@@ -72,5 +72,10 @@ public class CourseAptitudeTests
         Assert.Equal("ピリオド（父母）+3.0 / エックス（かつ 母父=ワイ）+2.0 / ゼット（母方5代・前走短縮）-1.0 他1", result.Summary);
         var later = service.Evaluate(root, "東京", "芝", 1600, raceDate: new DateOnly(2024, 7, 1));
         Assert.Equal((2.5m, false), (later.TotalScore, later.HasPeriod));
+
+        // 本数0のクロスでも、その血が居なければ当たらない
+        var absent = new CourseAptitudeRule { Venue = "東京", Surface = "芝", Blood = "イナイ", Position = AptitudePositionKind.Cross, MinCount = 0, Score = 1m };
+        Assert.Null(CourseAptitudeService.MatchOnly(root, absent));
+        Assert.Empty(CourseAptitudeService.MatchPaths(root, absent, null));
     }
 }

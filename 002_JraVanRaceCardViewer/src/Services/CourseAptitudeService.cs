@@ -259,8 +259,9 @@ public sealed class CourseAptitudeService
             .Distinct(StringComparer.Ordinal)
             .ToList();
 
-        // With MinCount of 0 or 1, a single occurrence is enough unless BothSides is also set.
-        if (matchedPaths.Count < rule.MinCount) return null;
+        // With MinCount of 0 or 1, a single occurrence is enough unless BothSides is also set; none
+        // is never a match.
+        if (matchedPaths.Count == 0 || matchedPaths.Count < rule.MinCount) return null;
 
         // 父方（P で始まる）と母方（M で始まる）の両方から1点ずつ必要。
         if (rule.BothSides
