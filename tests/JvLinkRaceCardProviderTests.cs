@@ -55,6 +55,9 @@ public class JvLinkRaceCardProviderTests
         Assert.Equal(2, await provider.FetchPedigreeDataAsync());
         Assert.True(store.IsRangeCompleted("BLDN", 4, new DateOnly(1986, 1, 1), new DateOnly(2100, 12, 31), "ALL", requireRecords: true));
         Assert.Equal(0, await provider.FetchPedigreeDataAsync());
+        // レース日の再取得は、取得済みの血統データも読み直す
+        WriteFile(folder, "RACE", "20240601090000", Ra(Day1, 1, "一日目"));
+        Assert.Equal(1 + 2, await provider.RefetchPedigreeDataForRaceAsync(Day1));
         Assert.Equal("チチ", new PedigreeService(store).LoadHorseProfiles()["2010100001"].HorseName);
     }
 

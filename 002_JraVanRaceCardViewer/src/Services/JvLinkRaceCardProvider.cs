@@ -174,7 +174,7 @@ public sealed partial class JvLinkRaceCardProvider : IRaceCardProvider
             var raceFromTime = $"{raceDate:yyyyMMdd}000000-{raceDate:yyyyMMdd}235959";
             var raceCount = await ReadAndStoreAsync("対象レース日 RACE 再取得", "RACE", raceFromTime, 1, writer, cancellationToken, false, TargetRecordTypes);
             var targetHorseCount = await ReadRaceHorseMasterDataForDateAsync(raceDate, writer, cancellationToken);
-            var pedigreeCount = await ReadPedigreeDataAsync(writer, cancellationToken);
+            var pedigreeCount = await ReadPedigreeDataAsync(writer, cancellationToken, force: true);
             await writer.FlushAsync();
             _log($"対象レース日の馬・血統データ再取得完了: RACE={raceCount}, TargetHorse={targetHorseCount}, Horse={pedigreeCount}");
             return raceCount + targetHorseCount + pedigreeCount;
