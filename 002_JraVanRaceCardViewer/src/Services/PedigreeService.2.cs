@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Windows.Threading;
 using JraVanRaceCardViewer.Infrastructure;
 using JraVanRaceCardViewer.JvLink;
 using JraVanRaceCardViewer.Models;
@@ -124,9 +125,14 @@ public sealed class RaceDataService
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // The thread blocks on the async action, so awaits inside it stay on this thread
-                // only while no other context takes them.
-                tcs.TrySetResult(action(cancellationToken).GetAwaiter().GetResult());
+                // The thread runs its own dispatcher until the async action ends, so every await
+                // inside it resumes on this thread and the COM client never leaves it.
+                SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
+                var task = action(cancellationToken);
+                var frame = new DispatcherFrame();
+                task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+                Dispatcher.PushFrame(frame);
+                tcs.TrySetResult(task.GetAwaiter().GetResult());
             }
             catch (OperationCanceledException ex)
             {
