@@ -110,6 +110,8 @@ public partial class BloodSearchWindow : Window
         // itself.
         DataGridColumnToggle.Attach(HitsGrid, "BloodSearchHits", SyncResultCheckBox);
         Activated += Window_Activated;
+        // 閉じた窓が注目血統の入れ物の通知で残り続けないよう、閉じた時に外す
+        Closed += (_, _) => { if (_attention is not null) _attention.Items.CollectionChanged -= AttentionItems_Changed; };
         BloodBox.IndexProvider = GetNameIndexAsync;
         BloodBox.Failed += (_, message) => SummaryTextBlock.Text = "候補を出せませんでした: " + message;
         BloodBox.FocusInput();
@@ -210,8 +212,16 @@ public partial class BloodSearchWindow : Window
         // キーワードはファイルの一覧で引き、それ以外は候補の素で引き直す
         var renamed = new List<string>();
         // This may wait for a full index build. When there are no target races, names is null and
-        // the names are searched exactly as typed.
-        var names = await GetNameIndexAsync();
+        // the names are searched exactly as typed. A failed build is shown here, not thrown to the
+        // click handlers.
+        BloodNameIndex? names;
+        try { names = await GetNameIndexAsync(); }
+        catch (Exception ex)
+        {
+            SummaryTextBlock.Text = "候補を出せませんでした: " + ex.Message;
+            HitsGrid.ItemsSource = null;
+            return null;
+        }
         for (var i = 0; i < conditions.Count; i++)
         {
             var w = conditions[i];
@@ -415,7 +425,10 @@ public partial class BloodSearchWindow : Window
 
     private async void SearchButton_Click(object sender, RoutedEventArgs e)
     {
-        if (await BuildConditionsAsync() is not (var conditions, var renamed)) return;
+        // The button stays disabled from the click, through the name index wait, until the search
+        // ends, so only one search runs at a time.
+        SearchButton.IsEnabled = false;
+        if (await BuildConditionsAsync() is not (var conditions, var renamed)) { SearchButton.IsEnabled = true; return; }
         var cards = TargetCards();
         if (cards.Count == 0)
         {
@@ -423,10 +436,9 @@ public partial class BloodSearchWindow : Window
                 ? "この日付・場に" + Surfaces[SurfaceComboBox.SelectedIndex].Label + "のレースはありません。"
                 : "対象のレースがありません。先にデータを取得してください。";
             HitsGrid.ItemsSource = null;
+            SearchButton.IsEnabled = true;
             return;
         }
-        // The button stays disabled until the search ends, so only one search runs at a time.
-        SearchButton.IsEnabled = false;
         SummaryTextBlock.Text = "探しています…";
         try
         {
