@@ -157,7 +157,7 @@ public sealed class BloodNameIndex
             // 対応表で見つからなければ、プロフィールの欧字→カタカナ対応で補い、別名として覚える
             if (kana.Length == 0)
             {
-                var key = Normalize(profile?.NameEn ?? rep);
+                var key = Normalize(string.IsNullOrEmpty(profile?.NameEn) ? rep : profile.NameEn);
                 if (key.Length > 0 && kanaByEn.TryGetValue(key, out var mapped)
                     && Normalize(mapped) != Normalize(rep))
                 {
