@@ -10,6 +10,8 @@ using JraVanRaceCardViewer.Models;
 
 namespace JraVanRaceCardViewer.Services
 {
+    public sealed record PedigreeNode(HorseProfile Profile, PedigreeNode? Sire = null, PedigreeNode? Dam = null);
+
     /// <summary>
     /// Builds one merged HorseProfile per horse ID from UM, SE, HN and SK records, caches the
     /// merged set, and expands a runner's profile into a sire/dam tree. Every byte offset below

@@ -6,8 +6,6 @@ using JraVanRaceCardViewer.Models;
 
 namespace JraVanRaceCardViewer.Services;
 
-public sealed record PedigreeNode(HorseProfile Profile, PedigreeNode? Sire = null, PedigreeNode? Dam = null);
-
 public sealed class RaceDataService
 {
     /// <summary>
