@@ -101,17 +101,17 @@ namespace JraVanRaceCardViewer.Services
                 switch (record.RecordType)
                 {
                     case "UM":
-                        if (TryParseUmaProfiles(record.Raw, out var ums2))
+                        if (TryParseUmaProfiles(record.Raw, out var umaProfiles))
                         {
-                            foreach (var p in ums2) MergeProfile(profiles, p, made);
+                            foreach (var p in umaProfiles) MergeProfile(profiles, p, made);
                             ums++;
                         }
                         break;
                     case "SE":
-                        if (TryParseRaceHorse(record.Raw, out var se2)) { MergeProfile(profiles, se2, made); ses++; }
+                        if (TryParseRaceHorse(record.Raw, out var raceHorse)) { MergeProfile(profiles, raceHorse, made); ses++; }
                         break;
                     case "HN":
-                        if (TryParseBloodHorse(record.Raw, out var hn2)) { MergeProfile(profiles, hn2, made); hns++; }
+                        if (TryParseBloodHorse(record.Raw, out var bloodHorse)) { MergeProfile(profiles, bloodHorse, made); hns++; }
                         break;
                     case "SK":
                         if (TryParseOffspringPedigree(record.Raw, out var sk)) { MergeProfile(profiles, sk, made); sks++; }
@@ -501,7 +501,7 @@ namespace JraVanRaceCardViewer.Services
             => !string.IsNullOrWhiteSpace(profile.SireId) || !string.IsNullOrWhiteSpace(profile.DamId);
 
         private static List<string> FindTenDigitIds(string raw)
-            => TenDigitRegex.Matches(raw).Cast<Match>().Select(x => x.Value).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
+            => TenDigitRegex.Matches(raw).Select(x => x.Value).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
 
         private static string GuessHorseName(FixedRecordReader rec, string horseId)
         {
