@@ -340,7 +340,7 @@ namespace JraVanRaceCardViewer.Services
             profiles.Add(new HorseProfile
             {
                 HorseId = id,
-                HorseName = FirstNotEmpty(CleanName(rec.GetText(UmaPedigreeBlockLength, UmaPedigreeNameLength)), GuessHorseName(rec, id)),
+                HorseName = FirstNotEmpty(CleanName(rec.GetText(46, UmaPedigreeNameLength)), GuessHorseName(rec, id)),
                 Sex = GuessSex(rec),
                 BirthDateText = GuessBirthDate(rec),
                 SireId = directAncestors.Count > 0 ? directAncestors[0].HorseId : "",
@@ -507,7 +507,7 @@ namespace JraVanRaceCardViewer.Services
         {
             var candidates = new[]
             {
-                rec.GetText(40, UmaPedigreeNameLength), rec.GetText(UmaPedigreeBlockLength, UmaPedigreeNameLength),
+                rec.GetText(40, UmaPedigreeNameLength), rec.GetText(46, UmaPedigreeNameLength),
                 rec.GetText(54, UmaPedigreeNameLength), rec.GetText(62, UmaPedigreeNameLength),
                 rec.GetText(74, UmaPedigreeNameLength), rec.GetText(82, UmaPedigreeNameLength)
             };
@@ -560,7 +560,7 @@ namespace JraVanRaceCardViewer.Services
 
         private static string GuessBirthDate(FixedRecordReader rec)
         {
-            foreach (var position in new[] { 22, 30, 38, UmaPedigreeBlockLength })
+            foreach (var position in new[] { 22, 30, 38, 46 })
             {
                 string digits = rec.GetDigits(position, 8);
                 // Only years 1970–2100 are accepted here, which is narrower than FormatDate's 1800
