@@ -79,11 +79,11 @@ public sealed partial class JvLinkRaceCardProvider : IRaceCardProvider
                     // When odds and payouts are enabled and this range was already completed under
                     // the smaller record set, only O2, O3 and HR are requested, so RA, SE, O1 and
                     // UM are not downloaded twice. A fresh database always takes the full set.
-                    var shouldBackfillTimestampRangeOnly = _settings.SaveOddsAndPayouts
+                    var shouldBackfillOnly = _settings.SaveOddsAndPayouts
                         && !_clearDatabaseBeforeFetch
                         && _dataStore.IsRangeCompleted("RACE", 1, missingFrom, missingTo, LegacyRecordSetKey, requireRecords: true);
-                    _log($"JVOpen設定: RACE option=1(通常データ), fromtime={fromTime}" + (shouldBackfillTimestampRangeOnly ? "（取得済みの期間なので O2/O3/HR だけ足す）" : ""));
-                    var count = await _client.ReadDataSpecStreamingAsync("RACE", fromTime, 1, record => writer.WriteAsync(record, cancellationToken), cancellationToken, useSavedTimestamp: false, recordTypes: shouldBackfillTimestampRangeOnly ? BackfillRecordTypes : TargetRecordTypes);
+                    _log($"JVOpen設定: RACE option=1(通常データ), fromtime={fromTime}" + (shouldBackfillOnly ? "（取得済みの期間なので O2/O3/HR だけ足す）" : ""));
+                    var count = await _client.ReadDataSpecStreamingAsync("RACE", fromTime, 1, record => writer.WriteAsync(record, cancellationToken), cancellationToken, useSavedTimestamp: false, recordTypes: shouldBackfillOnly ? BackfillRecordTypes : TargetRecordTypes);
                     // A read that returns zero records is never marked completed, so an empty
                     // month is requested again on every run instead of being skipped.
                     if (count > 0)
@@ -94,20 +94,20 @@ public sealed partial class JvLinkRaceCardProvider : IRaceCardProvider
                         _dataStore.MarkRangeCompleted("RACE", 1, missingFrom, missingTo, count, TargetRecordSetKey);
                     }
                     _log($"RACE option=1 保存: {missingFrom:yyyy/MM/dd} - {missingTo:yyyy/MM/dd}, {count} records");
-                if (count == 0)
-                {
-                    _log($"RACE option=1 0件のため取得済み扱いにしません: {missingFrom:yyyy/MM/dd} - {missingTo:yyyy/MM/dd}");
-                }
+                    if (count == 0)
+                    {
+                        _log($"RACE option=1 0件のため取得済み扱いにしません: {missingFrom:yyyy/MM/dd} - {missingTo:yyyy/MM/dd}");
+                    }
                 }
             }
             // JVReadStatus/JVRead の公式説明では fromtime に日付だけを指定すると未読データを読めない場合があるため、開始時刻を14桁で渡す。
             // したがって、今週データは 00000000000000 を指定する。
-            _log($"JVOpen設定: RACE option={2}(今週データ), fromtime={"00000000000000"}");
+            _log("JVOpen設定: RACE option=2(今週データ), fromtime=00000000000000");
             var weeklyReadCount = await _client.ReadDataSpecStreamingAsync("RACE", "00000000000000", 2, record => writer.WriteAsync(record, cancellationToken), cancellationToken, useSavedTimestamp: true, recordTypes: TargetRecordTypes);
-            _log($"RACE option={2} 保存: {weeklyReadCount} records");
+            _log($"RACE option=2 保存: {weeklyReadCount} records");
 
-            var timeSeriesCount = await ReadRaceCoverageAsync("00000000000000", 2, writer, cancellationToken);
-            _log($"補てん情報 保存: {timeSeriesCount} records");
+            var coverageCount = await ReadRaceCoverageAsync("00000000000000", 2, writer, cancellationToken);
+            _log($"補てん情報 保存: {coverageCount} records");
 
             var pedigreeCount = await ReadPedigreeDataAsync(writer, cancellationToken, false);
             if (pedigreeCount > 0)
