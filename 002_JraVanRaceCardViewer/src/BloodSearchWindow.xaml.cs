@@ -84,7 +84,7 @@ public partial class BloodSearchWindow : Window
         }
     }
     /// <summary>キーワードのファイル。最初に使う時に読む。</summary>
-    private KuniNameCatalog Kuni => _kuni ??= KuniNameCatalog.Load(Path.Combine(AppContext.BaseDirectory, "kuni_names.csv"));
+    private KuniNameCatalog Kuni => _kuni ??= KuniNameCatalog.Load(Path.Combine(AppContext.BaseDirectory, KuniNameCatalog.FileName));
     public BloodSearchWindow(IReadOnlyList<RaceCard> cards, BloodSearchService search, DateOnly? initialDate,
         Action<string> openRace, Action<RaceCardEntry> openPedigree)
     {
