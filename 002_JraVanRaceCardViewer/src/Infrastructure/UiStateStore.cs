@@ -69,14 +69,14 @@ public static class UiStateStore
         }
     }
 
-    public static void SetList(string key, IEnumerable<string> hidden)
+    public static void SetList(string key, IEnumerable<string> values)
     {
         lock (Gate)
         {
             try
             {
                 var dict = Load();
-                dict[key] = hidden.ToList();
+                dict[key] = values.ToList();
                 var json = JsonSerializer.Serialize(dict, new JsonSerializerOptions
                 {
                     WriteIndented = true,
