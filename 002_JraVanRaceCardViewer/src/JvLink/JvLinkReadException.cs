@@ -1,5 +1,4 @@
 using System;
-using JraVanRaceCardViewer.JvLink;
 
 namespace JraVanRaceCardViewer.JvLink;
 
