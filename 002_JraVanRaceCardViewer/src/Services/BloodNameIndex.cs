@@ -60,9 +60,8 @@ public sealed class BloodNameIndex
         {
             var kana = p.HorseName;
             if (string.IsNullOrWhiteSpace(kana) || !HasKatakana(kana)) continue;
-            var en = string.IsNullOrWhiteSpace(p.NameEn) ? "" : p.NameEn;
-            if (en.Length == 0) continue;
-            var key = Normalize(en);
+            if (string.IsNullOrWhiteSpace(p.NameEn)) continue;
+            var key = Normalize(p.NameEn);
             // Only the first profile per normalized English key is used, as the summary says. Its
             // kana is trimmed, while the key test used the untrimmed text.
             if (key.Length > 0 && !map.ContainsKey(key)) map[key] = kana.Trim();
